@@ -74,7 +74,7 @@ namespace MtLinkHandler {
     }
 
     static void WriteToFile(string text) {
-      string path = Path.GetTempPath() + @"\link.mtdl";
+      string path = Path.Combine(Path.GetTempPath(), "link.mtdl");
       using (StreamWriter outputFile = new StreamWriter(path)) {
         outputFile.WriteLine(text);
       }
