@@ -30,7 +30,7 @@ namespace MtLinkHandler {
       // If the game is not running already, launch it. Otherwise, assume it will see the
       // link on its own.
       if (!IsGameRunning()) {
-        LaunchGame(platformExePath, $"/command=runGame /gameId=1304291300");
+        LaunchGame(platformExePath, "/command=runGame /gameId=1304291300");
         return;
       }
     }
